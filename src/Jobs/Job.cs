@@ -68,8 +68,8 @@ public sealed class Job
     /// <summary>
     /// Skipped counts as finished, yet it is excluded from CanRetry.
     /// </summary>
-    public bool IsFinished => State is JobState.Succeeded or JobState.Skipped or JobState.Failed or JobState.Cancelled;
-    public bool CanRetry => State is JobState.Failed or JobState.Cancelled;
+    public bool IsFinished => State is JobState.Succeeded or JobState.Skipped or JobState.Failed or JobState.Canceled;
+    public bool CanRetry => State is JobState.Failed or JobState.Canceled;
     /// <summary>
     /// Queued and Running are the only states that can be cancelled. A finished job cannot be.
     /// </summary>

@@ -49,7 +49,7 @@ public sealed class MediaExecutor : IJobExecutor
             string extension;
             string suffix;
             string? note;
-            if (op.Lane == OperationLane.Image)
+            if (op.Lane == WorkLane.Image)
             {
                 (extension, suffix, note) = await RunImageAsync(job.SourcePath, op, temp, progress, ct).ConfigureAwait(false);
             }
@@ -129,7 +129,7 @@ public sealed class MediaExecutor : IJobExecutor
             is ImageCompress
             or VideoCompress
             or AudioCompress
-            || (op is VideoCompressAdvanced { Options.Method: CompressionMethod.ByQuality });
+            || (op is VideoCompressAdvanced { Options.Method: SizeMethod.Quality });
         if (!mustShrink)
         {
             return;

@@ -10,8 +10,6 @@ public abstract record Operation
     public abstract string Summary { get; }
 }
 
-public enum ResizeMode { Percent, Fit, Exact }
-
 /// <summary>
 /// A resize request for an image or video. Percentages apply to both axes. When
 /// <see cref="ShrinkOnly"/> is set, a result larger than the source falls back to

@@ -13,7 +13,7 @@ public sealed record VideoConvert(VideoTarget Target) : Operation
     /// Any target other than MP4 is reported as WebM, so adding a new target needs another branch
     /// here.
     /// </summary>
-    public override string Summary => Target == VideoTarget.Mp4 ? "Converted to MP4" : "Converted to WebM";
+    public override string Summary => Target == VideoTarget.Mp4H264 ? "Converted to MP4" : "Converted to WebM";
 }
 
 /// <summary>Compress a video at a <see cref="QualityPreset"/>, optionally capping the height.</summary>

@@ -1,3 +1,5 @@
+using Brarovia.Core.Operations;
+
 namespace Brarovia.Core.Settings;
 
 /// <summary>
@@ -17,3 +19,6 @@ public enum HotkeyModifiers : uint
     Shift = 4,
     Win = 8
 }
+
+/// <summary>Advanced video options saved under a name; each shows as a Compress leaf.</summary>
+public sealed record SavedVideoPreset(string Name, AdvancedVideoOptions Options);
