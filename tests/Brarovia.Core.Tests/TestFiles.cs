@@ -30,7 +30,7 @@ static class TestFiles
     public static FfmpegRunner Runner() => new(FfmpegLocator.Find(FfmpegFolder.Value)!);
 
     /// <summary>Makes a file with ffmpeg, e.g. from lavfi testsrc and sine.</summary>
-    public static string Media(string folder, string name, string args)
+    public static string MakeMedia(string folder, string name, string args)
     {
         var path = Path.Combine(folder, name);
         var start = new ProcessStartInfo("ffmpeg", [.. $"-v error -y {args}".Split(' '), path]) { RedirectStandardError = true };
@@ -95,5 +95,5 @@ static class TestFiles
     }
 
     /// <summary>The files in a folder, hidden temp files included.</summary>
-    public static string[] Names(string folder) => [.. Directory.GetFiles(folder).Select(Path.GetFileName).Order()!];
+    public static string[] Names(string folder) => [.. Directory.GetFiles(folder).Select(Path.GetFileName).Order(StringComparer.Ordinal)!];
 }
