@@ -33,7 +33,7 @@ switch (args[0])
         foreach (var item in selection.Files)
         {
             Console.WriteLine(item.Path);
-            foreach (var (label, value) in await FileDetails.ReadAsync(item, ffmpeg, CancellationToken.None))
+            foreach (var (label, value) in await FileDetails.ReadAsync(item, ffmpeg, CancellationToken.None).ConfigureAwait(false))
                 Console.WriteLine($"  {label}: {value}");
         }
         return 0;
@@ -51,7 +51,7 @@ var (jobs, skipped) = ActionRegistry.Expand(node, selection);
 var journal = new TempJournal(Path.Combine(Path.GetDirectoryName(FfmpegInstaller.DefaultFolder)!, "temp-files.txt"));
 var queue = new JobQueue(new MediaExecutor(() => new OutputOptions(), () => ffmpeg, journal));
 queue.Add(jobs);
-await queue.RunQueuedAsync();
+await queue.RunQueuedAsync().ConfigureAwait(false);
 
 foreach (var job in queue.Jobs)
 {
