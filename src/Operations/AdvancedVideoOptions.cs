@@ -40,6 +40,7 @@ public sealed record AdvancedVideoOptions(
             _ => $"{Percent}%"
         };
         string container = Container == VideoContainer.WebM ? "WebM" : Container.ToString().ToUpperInvariant();
-        return string.Join(" · ", UseGpu ? [codec, size, container, "GPU"] : new[] { codec, size, container });
+        var line = $"{codec} · {size} · {container}";
+        return UseGpu ? line + " · GPU" : line;
     }
 }
