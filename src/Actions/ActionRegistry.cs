@@ -119,8 +119,7 @@ public sealed class ActionRegistry
         if (kids.Count == 0) return null;
 
         // An item counts toward a group once any leaf under it can take it.
-        int applicable = selection.Items.Count(i => kids.Any(k => k.Build?.Invoke(i) is not null
-                                                                || k.Command != ActionCommand.None));
+        int applicable = selection.Items.Count(i => kids.Any(k => k.Build?.Invoke(i) is not null));
         // Applicable can be below the sum of the children: an item taken by two leaves counts
         // once. With a JPEG and a WAV, the image leaves give 1 and the audio leaves give 1, so the
         // group shows 2 of 2.

@@ -15,7 +15,7 @@ public class MenuTests
         var menu = ActionRegistry.CreateDefault().BuildMenu(Select("a.jpg", "b.wav"));
 
         Assert.Equal(["convert", "compress", "rotate", "resize", "details"], menu.Select(n => n.Id));
-        Assert.Equal([(2, 2), (2, 2), (1, 2)], menu.Take(3).Select(n => (n.Applicable, n.Total)));
+        Assert.Equal([(2, 2), (2, 2), (1, 2), (1, 2)], menu.Take(4).Select(n => (n.Applicable, n.Total)));
         Assert.Empty(ActionRegistry.CreateDefault().BuildMenu(Select()));
     }
 

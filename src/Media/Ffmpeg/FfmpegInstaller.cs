@@ -38,8 +38,8 @@ public static class FfmpegInstaller
         // rename on the same volume.
         string parent = Path.GetDirectoryName(Path.GetFullPath(folder))!;
         Directory.CreateDirectory(parent);
-        var download = Path.Combine(parent, $"ffmpeg-{package.Version}.download");
-        // A fresh GUID per call keeps concurrent installs from sharing a staging folder.
+        // A fresh GUID per call keeps concurrent installs from sharing a download or staging folder.
+        var download = Path.Combine(parent, $"ffmpeg-{package.Version}-{Guid.NewGuid():N}.download");
         var staging = Path.Combine(parent, $"ffmpeg-{Guid.NewGuid():N}.staging");
 
         try
@@ -77,7 +77,9 @@ public static class FfmpegInstaller
 
             // Directory.Move fails if the destination exists, so the old folder must go first.
             if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true);
-            Directory.Move(staging, folder);
+            try { Directory.Move(staging, folder); }
+            // A concurrent install that moved first has already left a validated folder there.
+            catch (IOException) when (File.Exists(Path.Combine(folder, "ffmpeg.exe"))) { }
             return new FfmpegPaths(Path.Combine(folder, "ffmpeg.exe"), Path.Combine(folder, "ffprobe.exe"));
         }
         finally

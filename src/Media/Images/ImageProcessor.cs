@@ -31,6 +31,7 @@ public static class ImageProcessor
 
         using var source = Load(sourcePath, ct);
         ct.ThrowIfCancellationRequested();
+        using var rotated = op is ImageRotate turn ? Rotate(source, turn.Degrees) : null;
 
         return op switch
         {
@@ -44,8 +45,8 @@ public static class ImageProcessor
 
             ImageCompress compress => Compress(source, format, compress.Preset),
             ImageResize resize => Resize(source, format, resize.Spec),
-            ImageRotate rotate => new(
-                Encode(Rotate(source, rotate.Degrees), format, 95),
+            ImageRotate => new(
+                Encode(rotated!, format, 95),
                 format,
                 "rotated",
                 format.Lossless ? null : "Re-saved at quality 95."),
@@ -100,7 +101,12 @@ public static class ImageProcessor
             throw new UserFacingException("The image could not be decoded. It may be damaged.", result.ToString());
         }
 
-        ct.ThrowIfCancellationRequested();
+        if (ct.IsCancellationRequested)
+        {
+            bitmap.Dispose();
+            ct.ThrowIfCancellationRequested();
+        }
+
         // ApplyOrigin returns the same bitmap for TopLeft. The original is disposed only when a
         // new one was made.
         var oriented = ApplyOrigin(bitmap, codec.EncodedOrigin);
@@ -121,9 +127,10 @@ public static class ImageProcessor
         }
 
         // JPEG has no alpha channel, so non-opaque pixels are drawn onto white first.
-        var working = format == MediaFormats.Jpeg && !bitmap.Info.IsOpaque
+        using var flattened = format == MediaFormats.Jpeg && !bitmap.Info.IsOpaque
             ? Flatten(bitmap)
-            : bitmap;
+            : null;
+        var working = flattened ?? bitmap;
 
         using var image = SKImage.FromBitmap(working);
         // Any other format Id makes the switch yield null, which is reported as an encoding
