@@ -1,4 +1,3 @@
-using System.Threading;
 using Brarovia.Core.Operations;
 
 namespace Brarovia.Core.Jobs;

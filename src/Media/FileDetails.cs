@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.IO;
 using Brarovia.Core.Media.Ffmpeg;
 using Brarovia.Core.Media.Images;
 using Brarovia.Core.Files;

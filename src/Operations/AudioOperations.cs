@@ -1,4 +1,3 @@
-using Brarovia.Core.Media.Ffmpeg;
 using Brarovia.Core.Files;
 
 namespace Brarovia.Core.Operations;

@@ -1,5 +1,3 @@
-using Brarovia.Core.Media.Images;
-
 namespace Brarovia.Core.Operations;
 
 /// <summary>Resize an image.</summary>

@@ -1,5 +1,3 @@
-using Brarovia.Core.Files;
-
 namespace Brarovia.Core.Operations;
 
 /// <summary>A unit of work applied to a file, run on one of the work lanes.</summary>

@@ -1,5 +1,3 @@
-using Brarovia.Core.Files;
-
 namespace Brarovia.Core.Operations;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using Brarovia.Core.Media.Ffmpeg;
-
 namespace Brarovia.Core.Operations;
 
 /// <summary>Re-encode a video to MP4 or WebM.</summary>

@@ -1,6 +1,4 @@
-using System.Buffers;
 using System.IO.Compression;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using Brarovia.Core.Diagnostics;
 using Brarovia.Core.Jobs;

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace Brarovia.Core.Media.Ffmpeg;
 
 /// <summary>
