@@ -10,7 +10,7 @@ namespace Brarovia.Core.Media;
 
 /// <summary>
 /// Executes converter jobs: reads the source, applies the operation, writes to a
-/// temp file, and commits it, refusing compress results that are not smaller (§13).
+/// temp file, and commits it, refusing compress results that are not smaller.
 /// </summary>
 public sealed class MediaExecutor : IJobExecutor
 {
@@ -123,7 +123,7 @@ public sealed class MediaExecutor : IJobExecutor
 
     private static void RejectIfNotSmaller(Operation op, string source, string temp)
     {
-        // §4.4: never increase size. The compress operations are refused when they
+        // Never increase size. The compress operations are refused when they
         // do not produce a smaller file.
         var mustShrink = op
             is ImageCompress

@@ -5,10 +5,10 @@ using Brarovia.Core.Operations;
 
 namespace Brarovia.Core.Media.Images;
 
-/// <summary>A finished encode and the decisions taken on the way (layout.md §2.3).</summary>
+/// <summary>A finished encode and the decisions taken on the way.</summary>
 /// <param name="Note">
 /// Something the naming grid cannot show, such as flattened transparency or the
-/// quality the image was re-saved at (§1.8.2).
+/// quality the image was re-saved at.
 /// </param>
 public sealed record ImageOutput(SKData Data, MediaFormat Format, string? Suffix, string? Note);
 
@@ -55,7 +55,7 @@ public static class ImageProcessor
         };
     }
 
-    /// <summary>Pixel dimensions without decoding, for the queue row (§6.8.1).</summary>
+    /// <summary>Pixel dimensions without decoding, for the queue row.</summary>
     public static (int Width, int Height) ReadSize(string path)
     {
         using var stream = OpenRead(path);
@@ -144,7 +144,7 @@ public static class ImageProcessor
         }) ?? throw new UserFacingException($"Encoding to {format.DisplayName} failed.");
     }
 
-    // "Compress" keeps today's format but makes it smaller (images-rework.md §2).
+    // "Compress" keeps today's format but makes it smaller.
     private static ImageOutput Compress(SKBitmap bitmap, MediaFormat source, QualityPreset preset)
     {
         var quality = preset switch
