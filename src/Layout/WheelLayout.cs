@@ -72,9 +72,9 @@ public static class WheelLayout
     /// </summary>
     public static PointD PlaceRing(PointD pointer, RectD workArea)
     {
-        // The pad is the outer radius plus 8 pixels, so the ring's edge keeps a small gap from the
-        // work-area border.
-        const double pad = RingOuter + 8;
+        // The pad is the outer radius plus the screen margin, so the ring's edge keeps a small gap
+        // from the work-area border.
+        const double pad = RingOuter + ScreenMargin;
         return new PointD(Clamp(pointer.X, workArea.Left + pad, workArea.Right - pad),
             Clamp(pointer.Y, workArea.Top + pad, workArea.Bottom - pad));
     }

@@ -19,9 +19,9 @@ public static class TargetSizeMath
     {
         if (duration.TotalSeconds <= 0)
             return 0;
-        // 0.97 keeps 3% for container overhead; 10,000,000 bytes over 60 s with 128 kbps audio
+        // ContainerOverhead keeps 3% for the container; 10,000,000 bytes over 60 s with 128 kbps audio
         // gives 1293 − 128 = 1165 kbps, and the result can go negative.
-        return (int)Math.Floor(targetBytes * 8.0 * 0.97 / duration.TotalSeconds / 1000
+        return (int)Math.Floor(targetBytes * 8.0 * (1 - ContainerOverhead) / duration.TotalSeconds / 1000
                                - audioKbps);
     }
 }
