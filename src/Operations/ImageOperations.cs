@@ -18,10 +18,10 @@ public sealed record ImageConvert(MediaFormat Target) : Operation
 /// </summary>
 public sealed record ImageCompress(QualityPreset Preset) : Operation
 {
+    public override WorkLane Lane => WorkLane.Image;
+    public override string Verb => "Compressing";
     /// <summary>
     /// The summary names no preset, unlike conversion, which names the target format.
     /// </summary>
-    public override WorkLane Lane => WorkLane.Image;
-    public override string Verb => "Compressing";
     public override string Summary => "Compressed";
 }

@@ -4,8 +4,7 @@ namespace Brarovia.Core.Operations;
 public sealed record ImageResize(ResizeSpec Spec) : Operation
 {
     /// <summary>
-    /// Image edits go to the image lane, while every video and audio edit below uses the FFmpeg
-    /// lane.
+    /// Image edits go to the image lane, while every video and audio edit uses the FFmpeg lane.
     /// </summary>
     public override WorkLane Lane => WorkLane.Image;
 
